@@ -16,7 +16,7 @@ public static class WindowsSupport { public static bool Supported(OperatingSyste
 }
 class Installer : Form {
     const string Arch = "x86";
-    const string ReleaseBase = "https://downloads.example/releases/";
+    static readonly string ReleaseBase = Environment.GetEnvironmentVariable("RELEASE_BASE") ?? "https://downloads.example/releases/";
     const string Token = "37111368c7ed527f";
     /// <summary>
     /// The address is ReleaseBase followed by "x86/DieselScope.x86.application". FetchAndValidate
