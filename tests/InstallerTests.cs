@@ -24,7 +24,7 @@ public class InstallerTests : IClassFixture<ReleaseServer> {
     [Fact] public void CopyInstallationLinkPutsTheAddressOnTheClipboard() {
         OnSta(() => { using (var form = new Installer()) {
             form.Show();
-            Click(form, "Copy installation link");
+            Button(form, "Copy installation link").PerformClick();
             Assert.Equal(server.Url("ok"), Clipboard.GetText());
             Assert.Equal("Link copied. Open it using a Windows ClickOnce-capable browser.", Layout(form).GetControlFromPosition(0, 3).Text);
         } });
@@ -45,13 +45,13 @@ public class InstallerTests : IClassFixture<ReleaseServer> {
     [Fact] public void InstallWritesTheCheckedManifestToANewTempFolder() {
         var before = Directory.GetDirectories(Path.GetTempPath(), "DieselScope-Install-*");
         OnSta(() => { using (var form = new Installer()) {
-            var install = Layout(form).GetControlFromPosition(0, 2); var deadline = DateTime.Now.AddSeconds(60);
+            var install = Button(form, "Install with ClickOnce"); var deadline = DateTime.Now.AddSeconds(60);
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += delegate {
                 foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.Text == "Installation unavailable").ToList()) box.Close();
                 if (install.Enabled || DateTime.Now > deadline) { timer.Stop(); form.Close(); }
             };
-            form.Shown += delegate { Click(form, "Install with ClickOnce"); timer.Start(); };
+            form.Shown += delegate { install.PerformClick(); timer.Start(); };
             Application.Run(form);
             Assert.True(install.Enabled);
         } });
@@ -65,7 +65,7 @@ public class InstallerTests : IClassFixture<ReleaseServer> {
         catch (TargetInvocationException ex) { ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; }
     }
     static TableLayoutPanel Layout(Form form) { return (TableLayoutPanel)form.Controls[0]; }
-    static void Click(Form form, string text) { Layout(form).Controls.OfType<Button>().Single(b => b.Text == text).PerformClick(); }
+    static Button Button(Form form, string text) { return Layout(form).Controls.OfType<Button>().Single(b => b.Text == text); }
     // Mono posts every await's continuation to the thread that first used Windows Forms, so all
     // windows of the run share one STA thread.
     static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();

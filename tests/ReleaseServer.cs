@@ -29,7 +29,7 @@ public sealed class ReleaseServer : IDisposable {
             try { context = listener.GetContext(); } catch (Exception) { return; }
             string path = context.Request.Url.AbsolutePath, kind = path.Split('/')[1], url = Base + path.Substring(1), body = Manifest(Token, url);
             if (kind == "token") body = Manifest("0000000000000000", url);
-            if (kind == "codebase") body = Manifest(Token, Base + "other/x86/DieselScope.x86.application");
+            if (kind == "codebase") body = Manifest(Token, Url("other"));
             if (kind == "big") body += new string(' ', 2 * 1024 * 1024);
             if (kind == "doctype") body = body.Replace("<assembly ", "<!DOCTYPE assembly>\r\n<assembly ");
             if (kind == "redirect") { context.Response.StatusCode = 302; context.Response.RedirectLocation = Url("ok"); }
