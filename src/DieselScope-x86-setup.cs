@@ -12,7 +12,7 @@ namespace DieselScope {
 /// Null, non-NT platforms and any major version below 10 are rejected. Windows 11 still reports
 /// major version 10, so it passes.
 /// </summary>
-public static class WindowsSupport { public static bool Supported(OperatingSystem system) { return system != null && system.Platform == PlatformID.Win32NT && !(system.Version.Major < 10); } }
+public static class WindowsSupport { public static bool Supported(OperatingSystem system) { return system != null && system.Platform == PlatformID.Win32NT && system.Version.Major >= 10; } }
 }
 class Installer : Form {
     const string Arch = "x86";
