@@ -59,7 +59,7 @@ class Installer : Form {
             string dir=Path.Combine(Path.GetTempPath(),"DieselScope-Install-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(dir);string manifestPath=Path.Combine(dir,"DieselScope."+Arch+".application");File.WriteAllText(manifestPath,manifest,new UTF8Encoding(false));
             // Shell execution is needed so the ".application" extension is opened by its
             // registered handler.
-            ProcessStartInfo start=new ProcessStartInfo{FileName=manifestPath,UseShellExecute=true};Process.Start(start); info.Text="ClickOnce opened. Complete installation in its Windows dialog.";
+            Process.Start(new ProcessStartInfo{FileName=manifestPath,UseShellExecute=true}); info.Text="ClickOnce opened. Complete installation in its Windows dialog.";
         } catch(Exception ex){ info.Text="Unable to start installation. Use Copy installation link."; MessageBox.Show(this,ex.Message+"\r\n\r\n"+url,"Installation unavailable",MessageBoxButtons.OK,MessageBoxIcon.Information); }
         finally { install.Enabled=true; }
     }
