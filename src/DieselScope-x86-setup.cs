@@ -22,15 +22,13 @@ class Installer : Form {
     /// The address is ReleaseBase followed by "x86/DieselScope.x86.application". FetchAndValidate
     /// requires the manifest's deploymentProvider codebase to equal this string exactly.
     /// </summary>
-    string Url { get { return ReleaseBase + Arch + "/DieselScope." + Arch + ".application"; } }
+    static string Url { get { return ReleaseBase + Arch + "/DieselScope." + Arch + ".application"; } }
     [STAThread] static void Main(string[] args) {
         if (!DieselScope.WindowsSupport.Supported(Environment.OSVersion)) { MessageBox.Show("DieselScope requires Windows 10 or Windows 11 and .NET Framework 4.8.", "Unsupported Windows version", MessageBoxButtons.OK, MessageBoxIcon.Information); Environment.ExitCode = 1; return; }
         // Only a lone "--verify-feed" argument selects console mode. Any other arguments open the
         // window.
         if (args.Length == 1 && args[0] == "--verify-feed") {
-            // This rebuilds the Url string because Main is static and cannot use the instance
-            // property.
-            try { string m = FetchAndValidate(ReleaseBase + Arch + "/DieselScope." + Arch + ".application"); Console.WriteLine("Verified hosted " + Arch + " deployment location and publisher token; no installation performed. " + m.Length + " characters."); }
+            try { string m = FetchAndValidate(Url); Console.WriteLine("Verified hosted " + Arch + " deployment location and publisher token; no installation performed. " + m.Length + " characters."); }
             catch (Exception ex) { Console.Error.WriteLine(ex.Message); Environment.ExitCode = 1; }
             return;
         }
